@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using UnityEngine;
+using System.IO.Ports;
+
+namespace SignalkServer.Server
+{
+    /// <summary>
+    /// Scans serial ports every two seconds, opens each new one at 9600 baud and starts one reader
+    /// thread per opened port.
+    /// </summary>
+    public class SimpleSerialServer : MonoBehaviour
+    {
+        private bool control;
+        private List<SerialPort> stream;
+        private bool scanActive;
+
+        public void Start()
+        {
+            scanActive = true;
+            stream = new List<SerialPort>();
+            control = true;
+
+            Thread t = new Thread(ScanComPorts);
+            t.Start();
+        }
+
+        public void Stop()
+        {
+            scanActive = false;
+            control = false;
+
+            foreach (SerialPort port in stream)
+            {
+                try {
+                    if (port != null && port.IsOpen)
+                    {
+                        port.Close();
+                        port.Dispose();
+                    }
+                } catch (Exception e) {
+                    Debug.Log(e.ToString());
+                }
+
+            }
+        }
+
+        private void ScanComPorts()
+        {
+            while (scanActive)
+            {
+                string[] ports = SerialPort.GetPortNames();
+                if (ports.Length > 0)
+                {
+                    foreach (var p in ports)
+                    {
+                        var port = p;
+                        try
+                        {
+                            // A port name already in the list is skipped, so each name is opened
+                            // at most once while it stays listed.
+                            var comPort = stream.Find(x => x.PortName == port);
+                            if (comPort == null)
+                            {
+                                var serial = new SerialPort(port, 9600);
+                                // A port that sends nothing for 5000 ms makes ReadLine throw
+                                // TimeoutException, which CheckComPort handles by closing the port
+                                // and removing it from the list.
+                                serial.ReadTimeout = 5000;
+                                serial.Open();
+                                stream.Add(serial);
+                                // The reader thread reaches its port only through this list
+                                // position, not through the SerialPort object.
+                                int aux = stream.IndexOf(serial);
+                                Thread t = new Thread(() => CheckComPort(aux));
+                                t.Start();
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Debug.Log(ex.ToString());
+                        }
+                    }
+                }
+                // Two seconds between scans, so a newly attached port is picked up within about
+                // that long.
+                Thread.Sleep(2000);
+            }
+        }
+
+        private void CheckComPort(int pos)
+        {
+            int count = 0;
+            try
+            {
+                // Reading stops after three lines that do not start with 'A', or when Stop clears
+                // control.
+                while (control && count < 3)
+                {
+                    var line = stream[pos].ReadLine();
+                    int length = line.Length;
+                    if (length > 6)
+                    {
+                        length = 6;
+                    }
+                    Debug.Log("Read from COM: " + line);
+    
+                    if (line[0]=='A') {
+                        Debug.Log("Read from COM: " + line);
+                    } else {
+    					count++;
+    					// The third such line closes, disposes and removes the port, which also
+    					// ends the loop.
+    					if (count == 3) {
+    						stream[pos].Close();
+    						stream[pos].Dispose();
+    						stream.RemoveAt(pos);
+    					}
+    				}
+                }
+            }
+            catch (System.TimeoutException t)
+            {
+                Debug.Log(t.GetType() + " Closed " + stream[pos].PortName);
+                try
+                {
+                    stream[pos].Close();
+                }
+                catch (Exception ex)
+                {
+                    Debug.Log(ex.ToString());
+                }
+                finally
+                {
+                    // The entry is removed even when Close throws.
+                    stream.RemoveAt(pos);
+                }
+            }
+            catch (Exception e)
+            {
+                Debug.Log(e.ToString());
+       
+            }
+        }
+
+
+
+    }
+}
