@@ -150,7 +150,6 @@ public class tcpserver : MonoBehaviour {
             remoteIpEndPoint.Port = 13000;
             updServerOn = true;
             udpServer = new UdpClient();
-            udpServer.Client.NoDelay = true;
         }  
     }
     

@@ -1,0 +1,117 @@
+// The scripts' jobs, driven as example/ drives them, run by the README's test command with the
+// stand-in serial ports ttyUSB0 and ttyUSB1 of stubs/serial-device. The tests share fixed ports, those
+// serial ports and standard output, so they run one at a time.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using SignalkServer.Server;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class ScriptTests : IDisposable
+{
+    private readonly StringWriter log = new StringWriter();
+    private readonly TextWriter output;
+    private tcpserver keys;
+    private SimpleSerialServer serial;
+    private int tags;
+
+    public ScriptTests()
+    {
+        output = TextWriter.Synchronized(log);
+        Console.SetOut(output);
+        Input.BeginFrame();
+        Input.BeginFrame();
+    }
+
+    public void Dispose()
+    {
+        keys?.SendMessage("OnApplicationQuit");
+        serial?.Stop();
+    }
+
+    private string Log()
+    {
+        lock (output) return log.ToString();
+    }
+
+    // Waits up to 10 s for the line to be logged that many times, doing meanwhile before each look.
+    private bool Logged(string line, int times = 1, Action meanwhile = null)
+    {
+        for (int i = 0; i < 50; i++, Thread.Sleep(200))
+        {
+            meanwhile?.Invoke();
+            if (Log().Split(Environment.NewLine).Count(l => l == line) >= times) return true;
+        }
+        return false;
+    }
+
+    private void StartKeys(string mode)
+    {
+        keys = new tcpserver();
+        typeof(tcpserver).GetField("mode", BindingFlags.Instance | BindingFlags.NonPublic)
+            .SetValue(keys, Enum.Parse<TransmissionMode>(mode));
+        keys.SendMessage("Start");
+    }
+
+    private void Frame(params KeyCode[] held)
+    {
+        Input.BeginFrame(held);
+        keys.SendMessage("Update");
+    }
+
+    [Fact]
+    public void KeyCommandsGoOverTcpToTheNewestClientUntilQuit()
+    {
+        StartKeys("tcp");
+        Assert.True(Logged("Waiting for a connection... "));
+        Frame(KeyCode.W);
+        Frame();
+        using var older = new TcpClient("127.0.0.1", 13000);
+        using var newest = new TcpClient("127.0.0.1", 13000);
+        Assert.True(Logged("Connected!", 2));
+        Frame(KeyCode.Q, KeyCode.Space, KeyCode.R, KeyCode.UpArrow);
+        Frame(KeyCode.UpArrow);
+        Frame();
+        newest.ReceiveTimeout = 5000;
+        var reader = new StreamReader(newest.GetStream());
+        var expected = new[] { "pressed/q", "pressed/space", "pressed/up", "released/q", "released/space", "released/up" };
+        Assert.Equal(expected, expected.Select(_ => reader.ReadLine()).ToArray());
+        Assert.Equal(0, older.Available);
+
+        keys.SendMessage("OnApplicationQuit");
+        Assert.True(Logged("dentro del finally"));
+        Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 13000));
+    }
+
+    [Fact]
+    public void KeyCommandsGoOverUdpToTheAnnouncerUntilQuit()
+    {
+        using var device = new UdpClient(new IPEndPoint(IPAddress.Loopback, 13000));
+        device.Client.ReceiveTimeout = 5000;
+        StartKeys("udp");
+        Assert.True(SpinWait.SpinUntil(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == 25000), 5000));
+        Frame(KeyCode.W);
+        Frame();
+        device.Send(new byte[] { 1 }, 1, "127.0.0.1", 25000);
+        var udpServer = typeof(tcpserver).GetField("udpServer", BindingFlags.Instance | BindingFlags.NonPublic);
+        Assert.True(SpinWait.SpinUntil(() => udpServer.GetValue(keys) != null, 5000));
+        Frame(KeyCode.Q, KeyCode.R, KeyCode.LeftArrow);
+        Frame();
+        var from = new IPEndPoint(IPAddress.Any, 0);
+        var expected = new[] { "pressed/q", "pressed/left", "released/q", "released/left" };
+        Assert.Equal(expected, expected.Select(_ => Encoding.ASCII.GetString(device.Receive(ref from))).ToArray());
+
+        keys.SendMessage("OnApplicationQuit");
+        Assert.True(Logged("closing udp"));
+        new UdpClient(25000).Dispose();
+    }
+}
