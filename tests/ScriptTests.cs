@@ -114,4 +114,45 @@ public class ScriptTests : IDisposable
         Assert.True(Logged("closing udp"));
         new UdpClient(25000).Dispose();
     }
+
+    private static void Write(string port, string line) => File.WriteAllText("/tmp/" + port, line + "\n");
+
+    // Writes a new line that starts with A to the port until it is read, so the port is open then.
+    private bool Opened(string port)
+    {
+        var line = "A" + ++tags + "-" + port;
+        return Logged("Read from COM: " + line, 2, () => Write(port, line));
+    }
+
+    [Fact]
+    public void SerialLinesAreReadUntilThreeOtherLinesOrSilenceRemoveTheirPortAlone()
+    {
+        serial = new SimpleSerialServer();
+        serial.SendMessage("Start");
+        foreach (var (gone, other) in new[] { ("ttyUSB0", "ttyUSB1"), ("ttyUSB1", "ttyUSB0") })
+        {
+            Assert.True(Opened(gone));
+            Assert.True(Opened(other));
+            foreach (var line in new[] { "-x", "-y", "-z" }) Write(gone, gone + line);
+            Assert.True(Logged("Read from COM: " + gone + "-z"));
+            Assert.True(Opened(other) && Opened(other));
+            Assert.True(Opened(gone));
+        }
+        Assert.True(Logged("System.TimeoutException Closed /dev/ttyUSB0"));
+    }
+
+    [Fact]
+    public void NothingIsReadAfterStop()
+    {
+        serial = new SimpleSerialServer();
+        serial.SendMessage("Start");
+        Assert.True(Opened("ttyUSB0"));
+        Assert.True(Opened("ttyUSB1"));
+        serial.Stop();
+        Thread.Sleep(2500);
+        Write("ttyUSB0", "A-late");
+        Write("ttyUSB1", "A-late");
+        Thread.Sleep(1000);
+        Assert.DoesNotContain("A-late", Log());
+    }
 }

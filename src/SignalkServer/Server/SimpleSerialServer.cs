@@ -70,10 +70,7 @@ namespace SignalkServer.Server
                                 serial.ReadTimeout = 5000;
                                 serial.Open();
                                 stream.Add(serial);
-                                // The reader thread reaches its port only through this list
-                                // position, not through the SerialPort object.
-                                int aux = stream.IndexOf(serial);
-                                Thread t = new Thread(() => CheckComPort(aux));
+                                Thread t = new Thread(() => CheckComPort(serial));
                                 t.Start();
                             }
                         }
@@ -89,7 +86,7 @@ namespace SignalkServer.Server
             }
         }
 
-        private void CheckComPort(int pos)
+        private void CheckComPort(SerialPort port)
         {
             int count = 0;
             try
@@ -98,7 +95,7 @@ namespace SignalkServer.Server
                 // control.
                 while (control && count < 3)
                 {
-                    var line = stream[pos].ReadLine();
+                    var line = port.ReadLine();
                     int length = line.Length;
                     if (length > 6)
                     {
@@ -113,19 +110,19 @@ namespace SignalkServer.Server
     					// The third such line closes, disposes and removes the port, which also
     					// ends the loop.
     					if (count == 3) {
-    						stream[pos].Close();
-    						stream[pos].Dispose();
-    						stream.RemoveAt(pos);
+    						port.Close();
+    						port.Dispose();
+    						stream.Remove(port);
     					}
     				}
                 }
             }
             catch (System.TimeoutException t)
             {
-                Debug.Log(t.GetType() + " Closed " + stream[pos].PortName);
+                Debug.Log(t.GetType() + " Closed " + port.PortName);
                 try
                 {
-                    stream[pos].Close();
+                    port.Close();
                 }
                 catch (Exception ex)
                 {
@@ -134,7 +131,7 @@ namespace SignalkServer.Server
                 finally
                 {
                     // The entry is removed even when Close throws.
-                    stream.RemoveAt(pos);
+                    stream.Remove(port);
                 }
             }
             catch (Exception e)
