@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using SignalkServer.Server;
@@ -124,6 +125,19 @@ public class ScriptTests : IDisposable
         return Logged("Read from COM: " + line, 2, () => Write(port, line));
     }
 
+    [DllImport("libc")] private static extern int open(string path, int flags);
+    [DllImport("libc")] private static extern int ioctl(int fd, ulong request, int arg);
+    [DllImport("libc")] private static extern int close(int fd);
+
+    // Hangs the port up (TIOCVHANGUP, opened O_RDWR | O_NOCTTY), so its reader fails as when the
+    // device is unplugged; the device is back at once.
+    private static void Unplug(string port)
+    {
+        int fd = open("/dev/" + port, 2 | 0x100);
+        Assert.Equal(0, ioctl(fd, 0x5437, 0));
+        close(fd);
+    }
+
     [Fact]
     public void SerialLinesAreReadUntilThreeOtherLinesOrSilenceRemoveTheirPortAlone()
     {
@@ -138,6 +152,10 @@ public class ScriptTests : IDisposable
             Assert.True(Opened(other) && Opened(other));
             Assert.True(Opened(gone));
         }
+        Write("ttyUSB0", "\nA-after-empty");
+        Assert.True(Logged("Read from COM: A-after-empty", 2));
+        Unplug("ttyUSB1");
+        Assert.True(Opened("ttyUSB1"));
         Assert.True(Logged("System.TimeoutException Closed /dev/ttyUSB0"));
     }
 

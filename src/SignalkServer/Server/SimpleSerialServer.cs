@@ -31,7 +31,8 @@ namespace SignalkServer.Server
             scanActive = false;
             control = false;
 
-            foreach (SerialPort port in stream)
+            // The scan and reader threads share the list, so each use of it takes its lock.
+            lock (stream) foreach (SerialPort port in stream)
             {
                 try {
                     if (port != null && port.IsOpen)
@@ -60,7 +61,8 @@ namespace SignalkServer.Server
                         {
                             // A port name already in the list is skipped, so each name is opened
                             // at most once while it stays listed.
-                            var comPort = stream.Find(x => x.PortName == port);
+                            SerialPort comPort;
+                            lock (stream) comPort = stream.Find(x => x.PortName == port);
                             if (comPort == null)
                             {
                                 var serial = new SerialPort(port, 9600);
@@ -69,7 +71,7 @@ namespace SignalkServer.Server
                                 // and removing it from the list.
                                 serial.ReadTimeout = 5000;
                                 serial.Open();
-                                stream.Add(serial);
+                                lock (stream) stream.Add(serial);
                                 Thread t = new Thread(() => CheckComPort(serial));
                                 t.Start();
                             }
@@ -103,7 +105,7 @@ namespace SignalkServer.Server
                     }
                     Debug.Log("Read from COM: " + line);
     
-                    if (line[0]=='A') {
+                    if (line.StartsWith('A')) {
                         Debug.Log("Read from COM: " + line);
                     } else {
     					count++;
@@ -112,12 +114,14 @@ namespace SignalkServer.Server
     					if (count == 3) {
     						port.Close();
     						port.Dispose();
-    						stream.Remove(port);
+    						lock (stream) stream.Remove(port);
     					}
     				}
                 }
             }
-            catch (System.TimeoutException t)
+            // A timeout, or any other failed read such as an unplugged device's, closes and removes
+            // the port, so the next scan opens it again.
+            catch (Exception t)
             {
                 Debug.Log(t.GetType() + " Closed " + port.PortName);
                 try
@@ -131,13 +135,8 @@ namespace SignalkServer.Server
                 finally
                 {
                     // The entry is removed even when Close throws.
-                    stream.Remove(port);
+                    lock (stream) stream.Remove(port);
                 }
-            }
-            catch (Exception e)
-            {
-                Debug.Log(e.ToString());
-       
             }
         }
 
