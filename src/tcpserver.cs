@@ -113,14 +113,15 @@ public class tcpserver : MonoBehaviour {
                 port = 13000;
                 server = new TcpListener(System.Net.IPAddress.Any, port);
                 server.Start();
-                // The loop keeps accepting clients, and each new client replaces stream and sw, so
-                // commands go only to the most recent connection.
+                // The loop keeps accepting clients, and each new client closes and replaces stream and
+                // sw, so commands go only to the most recent connection.
                 while (true)
                 {
                     Debug.Log("Waiting for a connection... ");
                     TcpClient client = server.AcceptTcpClient();
                     client.NoDelay = true; 
                     Debug.Log("Connected!");
+                    if(stream != null) stream.Close();
                     stream = client.GetStream();
                     sw = new StreamWriter(stream);
                     sw.AutoFlush = true;
@@ -148,8 +149,8 @@ public class tcpserver : MonoBehaviour {
             // Commands go to the announcing host's address but always to port 13000, whatever port
             // it sent from.
             remoteIpEndPoint.Port = 13000;
-            updServerOn = true;
             udpServer = new UdpClient();
+            updServerOn = true;
         }  
     }
     

@@ -78,7 +78,7 @@ public class ScriptTests : IDisposable
         Frame();
         using var older = new TcpClient("127.0.0.1", 13000);
         using var newest = new TcpClient("127.0.0.1", 13000);
-        Assert.True(Logged("Connected!", 2));
+        Assert.True(Logged("Waiting for a connection... ", 3));
         Frame(KeyCode.Q, KeyCode.Space, KeyCode.R, KeyCode.UpArrow);
         Frame(KeyCode.UpArrow);
         Frame();
