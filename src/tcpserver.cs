@@ -19,25 +19,25 @@ public class tcpserver : MonoBehaviour {
     [SerializeField]
     private TransmissionMode mode;
 
-    private Thread _t1;
+    private Thread setupThread;
     private TcpListener server = null;
     private int port;
     private IPAddress localAddr;
     private NetworkStream stream;
     private StreamWriter sw;
     private UdpClient udpServer;
-    private UdpClient udpClient2;
+    private UdpClient udpListener;
     private bool tcpListenRdy;
     private IPEndPoint remoteIpEndPoint = null;
     private List<string> commands;
-    private bool updServerOn;
+    private bool udpServerOn;
 
     private void Start(){
         commands = new List<string>();
         // Accept and Receive block, so setup runs off the main thread and Update keeps running
         // while no peer is connected.
-        _t1 = new Thread(SetupServer);
-        _t1.Start();
+        setupThread = new Thread(SetupServer);
+        setupThread.Start();
     }
 
     private void Update() {
@@ -92,7 +92,7 @@ public class tcpserver : MonoBehaviour {
                 }
             }
         } else {
-            if(this.updServerOn) {
+            if(this.udpServerOn) {
                 foreach (string command in this.commands) {
                     // Over UDP each command is one ASCII datagram with no line terminator.
                     Byte[] sendBytes = System.Text.Encoding.ASCII.GetBytes(command);
@@ -143,14 +143,14 @@ public class tcpserver : MonoBehaviour {
         } else {
             // Waits on port 25000 for the device to announce itself; the datagram's content is not
             // used, only the sender's address.
-            udpClient2 = new UdpClient(25000);
+            udpListener = new UdpClient(25000);
             remoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
-            var bytesFromRasp = udpClient2.Receive(ref remoteIpEndPoint);
+            var bytesFromRasp = udpListener.Receive(ref remoteIpEndPoint);
             // Commands go to the announcing host's address but always to port 13000, whatever port
             // it sent from.
             remoteIpEndPoint.Port = 13000;
             udpServer = new UdpClient();
-            updServerOn = true;
+            udpServerOn = true;
         }  
     }
     
@@ -167,7 +167,7 @@ public class tcpserver : MonoBehaviour {
             Debug.Log("closing udp");
             // udpServer is created only after the announcement arrives, so both clients are closed
             // only once a device has announced itself.
-            udpClient2.Close();
+            udpListener.Close();
             udpServer.Close();
         }
     }
