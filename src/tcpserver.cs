@@ -145,7 +145,7 @@ public class tcpserver : MonoBehaviour {
             // used, only the sender's address.
             udpListener = new UdpClient(25000);
             remoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
-            var bytesFromRasp = udpListener.Receive(ref remoteIpEndPoint);
+            udpListener.Receive(ref remoteIpEndPoint);
             // Commands go to the announcing host's address but always to port 13000, whatever port
             // it sent from.
             remoteIpEndPoint.Port = 13000;
