@@ -13,13 +13,13 @@ namespace SignalkServer.Server
     public class SimpleSerialServer : MonoBehaviour
     {
         private bool control;
-        private List<SerialPort> stream;
+        private List<SerialPort> openPorts;
         private bool scanActive;
 
         public void Start()
         {
             scanActive = true;
-            stream = new List<SerialPort>();
+            openPorts = new List<SerialPort>();
             control = true;
 
             Thread t = new Thread(ScanComPorts);
@@ -32,7 +32,7 @@ namespace SignalkServer.Server
             control = false;
 
             // The scan and reader threads share the list, so each use of it takes its lock.
-            lock (stream) foreach (SerialPort port in stream)
+            lock (openPorts) foreach (SerialPort port in openPorts)
             {
                 try {
                     if (port != null && port.IsOpen)
@@ -62,7 +62,7 @@ namespace SignalkServer.Server
                             // A port name already in the list is skipped, so each name is opened
                             // at most once while it stays listed.
                             SerialPort comPort;
-                            lock (stream) comPort = stream.Find(x => x.PortName == port);
+                            lock (openPorts) comPort = openPorts.Find(x => x.PortName == port);
                             if (comPort == null)
                             {
                                 var serial = new SerialPort(port, 9600);
@@ -71,7 +71,7 @@ namespace SignalkServer.Server
                                 // and removing it from the list.
                                 serial.ReadTimeout = 5000;
                                 serial.Open();
-                                lock (stream) stream.Add(serial);
+                                lock (openPorts) openPorts.Add(serial);
                                 Thread t = new Thread(() => CheckComPort(serial));
                                 t.Start();
                             }
@@ -114,16 +114,16 @@ namespace SignalkServer.Server
     					if (count == 3) {
     						port.Close();
     						port.Dispose();
-    						lock (stream) stream.Remove(port);
+    						lock (openPorts) openPorts.Remove(port);
     					}
     				}
                 }
             }
             // A timeout, or any other failed read such as an unplugged device's, closes and removes
             // the port, so the next scan opens it again.
-            catch (Exception t)
+            catch (Exception e)
             {
-                Debug.Log(t.GetType() + " Closed " + port.PortName);
+                Debug.Log(e.GetType() + " Closed " + port.PortName);
                 try
                 {
                     port.Close();
@@ -135,7 +135,7 @@ namespace SignalkServer.Server
                 finally
                 {
                     // The entry is removed even when Close throws.
-                    lock (stream) stream.Remove(port);
+                    lock (openPorts) openPorts.Remove(port);
                 }
             }
         }
