@@ -54,9 +54,8 @@ namespace SignalkServer.Server
                 string[] ports = SerialPort.GetPortNames();
                 if (ports.Length > 0)
                 {
-                    foreach (var p in ports)
+                    foreach (var port in ports)
                     {
-                        var port = p;
                         try
                         {
                             // A port name already in the list is skipped, so each name is opened
@@ -98,11 +97,6 @@ namespace SignalkServer.Server
                 while (control && count < 3)
                 {
                     var line = port.ReadLine();
-                    int length = line.Length;
-                    if (length > 6)
-                    {
-                        length = 6;
-                    }
                     Debug.Log("Read from COM: " + line);
     
                     if (line.StartsWith('A')) {
